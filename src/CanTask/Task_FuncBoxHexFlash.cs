@@ -1,0 +1,268 @@
+using elviZoPorts.CANFormat;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace gardaTo.CanTask
+{
+    /// <summary>
+    /// Flash task for the function box. Frames on 0x713 carry the write-done and switch-to-app
+    /// replies. Frames at 0x7DD (0x79D + 0x40) or above carry the wake, receive-request and data
+    /// replies.
+    /// </summary>
+    public class Task_FuncBoxHexFlash : CmdTaskBase
+    {
+        private bool waitingReply = false;
+        /// <summary>
+        /// Keyed by _TaskPackage._TxDevCanId. Each value is the tick count at which OnWakeTimer
+        /// stops, and an id missing from the table makes the lookup throw KeyNotFoundException.
+        /// </summary>
+        private Dictionary<int, int> wakeDelayTable = new Dictionary<int, int>() { { 0x79D, 1099 }, { 0x79E, 1401 }, { 0x7A0, 1498 }, { 0x7A1, 1585 }, { 0x7A2, 1655 }, { 0x7A3, 1667 }, { 0x7A4, 1747 }, { 0x7A5, 1838 }, { 0x7A6, 1346 }, { 0x7A7, 1036 }, { 0x7A8, 1220 }, { 0x7A9, 1094 }, { 0x7AB, 1213 }, { 0x7AC, 1766 }, { 0x7AD, 1317 }, { 0x7AE, 1086 } };
+        private bool lastSegmentReached = false;
+        private int wakeCount = 0;
+        private bool wakeActive = false;
+        private bool wakeRunning = false;
+        private bool flashFinished = false;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Task_FuncBoxHexFlash(TaskPackage rcmdpackage) : base(rcmdpackage)
+        {
+            _CancelToken = new CancellationTokenSource();
+            _CancelToken.Token.Register(OnCancelToken);
+        }
+        /// <summary>
+        /// Sends the 0x19 start frame through action, so setWriteOutAction must be called first.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SendStartCommand()
+        {
+            byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
+            List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
+            r.Add(this._TaskPackage.optionDataFill(0, 0, null, true, 0x19, 1, (Byte)devCan_Txid));
+            optionRespDescBusy(string.Format("命令（{0:X}#已发送", _TaskPackage._Package));
+            action(r);
+        }
+
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void setWriteOutAction(Action<List<CanMsgTypeDef>> act)
+        {
+            this.action = act;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
+        {
+            // Any exception, such as a frame shorter than the indexes read, is logged and becomes
+            // null, meaning no reply.
+            try
+            {
+                byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
+
+                if (canmsg.can_id == 0x713)
+                {
+                    byte msgtype = canmsg.data[0];
+                    switch (msgtype)
+                    {
+                        case (0x3F + 0x40)://置写入完成标志选项
+                            {
+                                // 9 & 0xFFFFF80 is 0, so sel is always 0.
+                                byte sel = GetTxId(9);
+
+                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { sel }.ToArray(), true, 0x47, 1, (Byte)devCan_Txid);
+
+                                List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
+                                r.Add(res);
+                                return r;
+                            }
+                       
+                        case (0x11 + 0x40)://复位切换至APP
+                            {
+                                byte sel = 0xBA;
+
+                                // Sent to target 0 rather than devCan_Txid.
+                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { sel }.ToArray(), true, 0x50, 1, (Byte)0);
+
+                                List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
+                                r.Add(res);
+                                return r;
+                            }
+                        default:
+                            {
+                                return null;
+                            }
+                    }
+                }
+                else if (canmsg.can_id >= 0x79D + 0x40)
+                {
+                    byte msgtype = canmsg.data[0];
+                    switch (msgtype)
+                    {
+                        case (0x00 + 0x40)://任意帧均可（唤醒回复）
+                            {
+                                return BuildWakeReply();
+                            }
+                        case (0x34 + 0x40)://处理编程模块置接收请求
+                            {
+                                // Bytes 1..6 must all be zero, or nothing is answered.
+                                for (int i = 1; i < 7; i++)
+                                {
+                                    if (canmsg.data[i] != 0)
+                                    {
+                                        return null;
+                                    }
+                                }
+                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { 0xDE, 0xAD, 0xBE, 0xEF, 0x20, 0x11 }.ToArray(), true, 0x2F, 1, (Byte)devCan_Txid);
+                                List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
+                                r.Add(res);
+                                return r;
+                            }
+                        case (0x76 + 0x40)://数据回复
+                            {
+                                // Cleared on every data reply, even when no section is sent back.
+                                waitingReply = false;
+                                List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
+
+                                if ((this._TaskPackage._DataSec != null) && (this._TaskPackage._DataSec.isFinish == false))
+                                {
+                                    var b = _TaskPackage._DataSec.GetBySection(canmsg.data[1]);
+                                    if (b != null)
+                                    {
+                                        // Latches once an index that is a multiple of 16 reaches
+                                        // sectionTotal - 1. With sectionTotal 33, index 32 sets
+                                        // it. Nothing in this class clears it.
+                                        if ((canmsg.data[1] >= (this._TaskPackage._DataSec.sectionTotal - 1)) && ((canmsg.data[1] % 16) == 0))
+                                        {
+                                            lastSegmentReached = true;
+                                        }
+                                        if (!lastSegmentReached)
+                                        {
+                                            // Before the latch, only every 16th index (0, 16, 32,
+                                            // ...) gets a section. Other indices get an empty
+                                            // list.
+                                            if ((canmsg.data[1] % 16) == 0)
+                                            {
+                                                optionRespDescBusy(string.Format("传输中（{0}/{1}）请耐心等待", canmsg.data[1], _TaskPackage._DataSec.sectionTotal - 16));
+                                                var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, 0x23, 1, (Byte)devCan_Txid);
+                                                r.Add(dw1);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            optionRespDescBusy(string.Format("传输中（{0}/{1}）请耐心等待", canmsg.data[1], _TaskPackage._DataSec.sectionTotal));
+                                            var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, 0x23, 1, (Byte)devCan_Txid);
+                                            r.Add(dw1);
+                                        }
+                                        return r;
+                                    }
+
+                                }
+
+                                // Returns an empty list, not null, when there is no section
+                                // source, the transfer is finished or the index has no section.
+                                return r;
+                            }
+                        default:
+                            {
+                                return null;
+                            }
+                    }
+                }
+                else
+                {
+                    return null;
+                }
+            }
+            catch (Exception ex)
+            {
+                descTask(ex.ToString());
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Runs once per wake tick. It sends a 0x7F frame to target 0 until wakeCount reaches this
+        /// device's table value, then stops the timer. For 0x7A7 (1036), ticks 1..1035 send frames
+        /// and tick 1036 stops.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnWakeTimer()
+        {
+            wakeCount++;
+            if (wakeCount >= wakeDelayTable[this._TaskPackage._TxDevCanId])
+            {
+                // Clamped so that wakeCount never goes past the limit.
+                wakeCount = wakeDelayTable[this._TaskPackage._TxDevCanId];
+                wakeActive = false;
+                CanTimerStop();
+                this.wakeRunning = false;
+            }
+            else
+            {
+                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, null, true, 0x7F, 1, (Byte)0);
+                List<CanMsgTypeDef> r = new List<CanMsgTypeDef>()
+                {
+                    res
+                };
+                // action must be set before the timer runs.
+                action(r);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Dispose()
+        {
+            // Base cleanup runs here, unlike the tasks whose Dispose is empty.
+            base.Dispose();
+            return;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override Task getTask()
+        {
+            return new Task(new Action<object>(RunTask), null);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void TaskAbort()
+        {
+            base.TaskAbort();
+            return;
+        }
+
+        /// <summary>
+        /// Takes bits 7..13 of b: 0x1A5 &amp; 0xFFFFF80 is 0x180, and 0x180 &gt;&gt; 7 is 3.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private byte GetTxId(int b)
+        {
+            int c = (int)(b & 0xFFFFF80);
+            byte txId = (byte)((c >> 7) & 0x7F);
+            return txId;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private byte GetRxId(int b)
+        {
+            int d = (int)(b & 0x7F);
+            byte rxId = (byte)d;
+            return rxId;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private List<CanMsgTypeDef> BuildWakeReply()
+        {
+            byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
+            List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
+            r.Add(this._TaskPackage.optionDataFill(0, 0, null, true, 0x7f, 1, (Byte)devCan_Txid));
+            return r;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RunTask(object b)
+        {
+        }
+    }
+}

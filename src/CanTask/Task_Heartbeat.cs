@@ -1,0 +1,67 @@
+using elviZoPorts.CANFormat;
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace gardaTo.CanTask
+{
+    /// <summary>
+    /// Background task that sends a heartbeat frame about every 1600 ms until cancelled. It answers
+    /// no incoming frames.
+    /// </summary>
+    public class Task_Heartbeat : CmdTaskBase
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Task_Heartbeat(int can_id) : base()
+        {
+            _CancelToken = new CancellationTokenSource();
+            _CancelToken.Token.Register(OnCancelToken);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Dispose()
+        {
+            return;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override Task getTask()
+        {
+            // The Task is returned unstarted, so the caller must start it.
+            return new Task(new Action<object>(obj =>
+            {
+                while (!_CancelToken.IsCancellationRequested)
+                {
+                    // Waits up to 1600 ms or until cancellation. After a cancel, one more
+                    // heartbeat is still sent before the loop condition ends the loop.
+                    _CancelToken.Token.WaitHandle.WaitOne(1600);
+                    // Exceptions from Write are swallowed, so one failed send does not stop the
+                    // heartbeat.
+                    try
+                    {
+                        CanMsgTypeDef heart = CanMsgTypeDef.HeartBeat(0x070B, (byte)0x05);
+                        this.Write(new List<CanMsgTypeDef> { heart });
+                    }
+                    catch
+                    {
+
+                    }
+                }
+            }), null);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
+        {
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void TaskAbort()
+        {
+            return;
+        }
+    }
+}
