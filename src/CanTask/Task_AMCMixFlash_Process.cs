@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using elviZoPorts.CANFormat;
-using EcuFormats.Hex;
 
 namespace gardaTo.CanTask
 {

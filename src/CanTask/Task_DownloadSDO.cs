@@ -43,12 +43,12 @@ namespace gardaTo.CanTask
                         {
                             if ((_TaskPackage._DataSec != null) && (_TaskPackage._DataSec.isFinish == false))
                             {
-                                // Here the section index is read from data[3], not data[1].
-                                var b = _TaskPackage._DataSec.GetBySection(canmsg.data[3]);
+                                // data[1] is the requested section index, as in the bonding task.
+                                var b = _TaskPackage._DataSec.GetBySection(canmsg.data[1]);
                                 if (b != null)
                                 {
-                                    descTask(string.Format("当前发送:{0}/{1}", canmsg.data[3], _TaskPackage._DataSec.sectionTotal.ToString()));
-                                    var dw1 = _TaskPackage.optionDataFill(canmsg.data[3], 0, b.ToArray(), true, _Node.can_id, 1, (Byte)devCan_Txid);
+                                    descTask(string.Format("当前发送:{0}/{1}", canmsg.data[1], _TaskPackage._DataSec.sectionTotal.ToString()));
+                                    var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, _Node.can_id, 1, (Byte)devCan_Txid);
                                     List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                                     r.Add(dw1);
                                     return r;

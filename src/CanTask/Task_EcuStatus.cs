@@ -140,11 +140,10 @@ namespace gardaTo.CanTask
             }
             else
             {
-                // The request carries the index before it is incremented, so the order of these
-                // two steps decides which segment the next request names.
+                // The index moves first, so the request names the segment after the one stored.
+                this._TaskPackage._DataSec._currentSecIndex++;
                 msgres.Add(this._TaskPackage.optionDataFill(this._TaskPackage._DataSec._currentSecIndex,
                     0, null, this.enableFeedback, this._Node.can_id, 1, (Byte)devCan_Txid));
-                this._TaskPackage._DataSec._currentSecIndex++;
                 optionRespDescBusy(String.Format("命令（{0:X}#{1})分段数据已接收{2}/{3}", this._TaskPackage.SDOCommand, this._TaskPackage._Package, this._TaskPackage._DataSec._data.Count, this._TaskPackage._DataSec._sectionTotal));
             }
             return msgres;

@@ -263,6 +263,8 @@ namespace gardaTo.CanTask
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
+            SendStartCommand();
+            CanTimerStart(OnWakeTimer);
         }
     }
 }

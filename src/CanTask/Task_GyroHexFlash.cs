@@ -261,6 +261,8 @@ namespace gardaTo.CanTask
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
+            SendStartCommand();
+            CanTimerStart(OnWakeTimer);
         }
     }
 }

@@ -34,9 +34,8 @@ namespace gardaTo.CanTask
             {
                 while (!_CancelToken.IsCancellationRequested)
                 {
-                    // Waits up to 1600 ms or until cancellation. After a cancel, one more
-                    // heartbeat is still sent before the loop condition ends the loop.
-                    _CancelToken.Token.WaitHandle.WaitOne(1600);
+                    // Waits up to 1600 ms; a cancel during the wait ends the loop at once.
+                    if (_CancelToken.Token.WaitHandle.WaitOne(1600)) break;
                     // Exceptions from Write are swallowed, so one failed send does not stop the
                     // heartbeat.
                     try

@@ -37,6 +37,9 @@ namespace gardaTo.CanTask
             switch (msnowproc)
             {
                 case 1:
+                case 3:
+                case 4:
+                    // States 3 and 4 wait for the second block, which starts like the first.
                     mrawdata.Clear();
                     // Each frame adds 5 data bytes from bytes 3 to 7, and byte 2 names the block.
                     for (int i = 3; i < 8; i++)
@@ -51,10 +54,9 @@ namespace gardaTo.CanTask
                     {
                         mrawdata.Add(canmsg.FrameData[i]);
                     }
-                    // A block is complete at exactly 64 bytes; with 5 bytes per frame the count
-                    // runs 5, 10, ..., 60, 65 and never equals 64, unless the list is filled some
-                    // other way.
-                    if (mrawdata.Count == 64)
+                    // A block is complete once it holds 64 bytes; with 5 bytes per frame that is
+                    // at 65.
+                    if (mrawdata.Count >= 64)
                     {
                         retmsg = new List<CanMsgTypeDef>();
 

@@ -20,7 +20,7 @@ namespace gardaTo.CanTask
     {
         private int msnowproc;
 
-        public Task_SOFFlash_Process(TaskPackage SofPackage)
+        public Task_SOFFlash_Process(TaskPackage SofPackage) : base(SofPackage)
         {
             msnowproc = msprocstart;
             msonnode = SofPackage.OnNode;
@@ -225,8 +225,7 @@ namespace gardaTo.CanTask
 
         public static CanMsgTypeDef getBootKeyCMD_x40(long key)
         {
-            // The whole list, header included, is reversed after the key bytes are appended, so
-            // the header bytes end up last.
+            // Only the 8 key bytes after the 3 header bytes are reversed.
             var d40 = new List<byte>
             {
                 NetSrv.cmd_assist,
@@ -235,7 +234,7 @@ namespace gardaTo.CanTask
             };
             // BitConverter gives the 8 key bytes in host order (little-endian on x86).
             d40.AddRange(BitConverter.GetBytes(key));
-            d40.Reverse();
+            d40.Reverse(3, 8);
             return CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, d40, NetSrv.extframebit);
         }
         public static CanMsgTypeDef getEraseCMD_x42()  //using no page to erase

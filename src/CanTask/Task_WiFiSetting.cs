@@ -3,6 +3,8 @@ using elviZoPorts.CAN;
 using EcuFormats;
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using elviZoPorts.Net;
 
@@ -16,6 +18,7 @@ namespace gardaTo.CanTask
     public class Task_WiFiSetting : CmdTaskBase
     {
         private int msnowidx;
+        private int msprocstart = 1;
 
         private List<byte> mrawdata = new List<byte>();
 
@@ -56,9 +59,8 @@ namespace gardaTo.CanTask
                         if (canmsg.FrameData[i] == 0xFF)
                         {
                             found_ff = true;
-                            // The copy of at most 32 bytes is built and then dropped, because
-                            // copyBytes returns a new array and the result is not kept.
-                            copyBytes(mrawdata.ToArray(), 0, Math.Min(msap.data_ssidSize, 32));
+                            // The SSID read is kept, at most 32 bytes, so it is the one written back.
+                            msap.data_ssid = copyBytes(mrawdata.ToArray(), 0, Math.Min(msap.data_ssidSize, 32));
                             break;
                         }
                         mrawdata.Add(canmsg.FrameData[i]);
@@ -78,9 +80,7 @@ namespace gardaTo.CanTask
                         if (canmsg.FrameData[i] == 0xFF)
                         {
                             found_ff = true;
-                            // The password limit of 64 is taken against the SSID size, not the
-                            // password size.
-                            copyBytes(mrawdata.ToArray(), 0, Math.Min(msap.data_ssidSize, 64));
+                            msap.data_password = copyBytes(mrawdata.ToArray(), 0, Math.Min(msap.data_passSize, 64));
                             break;
                         }
                         mrawdata.Add(canmsg.FrameData[i]);
@@ -111,6 +111,18 @@ namespace gardaTo.CanTask
         }
 
         //----------
+
+        /// <summary>
+        /// Puts a new random password of letters and digits in msAppinf.pass, zero-filled to 64 bytes.
+        /// </summary>
+        private void RndNewPass()
+        {
+            string np = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 16);
+            byte[] pass = new byte[64];
+            Encoding.ASCII.GetBytes(np, 0, np.Length, pass, 0);
+            BrainServer.BServerCollection.msAppinf.pass = pass;
+        }
+
         private byte[] copyBytes(byte[] src, int offsetBytes, int bytelengthtocopy)
         {
             byte[] results = new byte[bytelengthtocopy];

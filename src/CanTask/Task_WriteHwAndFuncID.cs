@@ -24,7 +24,7 @@ namespace gardaTo.CanTask
 
             // Info must be a byte[] of at least 24 bytes, or the cast or the merge throws.
             byte[] hwdata = (byte[])rcmdpackage.Info;
-            CanMsgTypeDef[] cmboard = processHw(hwdata);
+            CanMsgTypeDef[] cmboard = buildHwFrames(hwdata).ToArray();
             foreach (var c in cmboard)
             {
                 // All frames are written in order during construction, before the task is started.

@@ -7,8 +7,8 @@ using EcuFormats;
 namespace gardaTo.CanTask
 {
     /// <summary>
-    /// Task for writing I/O config; replies that echo the write command are accepted, but no frames
-    /// are returned.
+    /// Task for writing I/O config; a reply that echoes the write command is answered with the
+    /// frames that write the block it names.
     /// </summary>
     public class Task_Write_IOConfig : CmdTaskBase
     {
@@ -24,12 +24,11 @@ namespace gardaTo.CanTask
 
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
-            // Frames for any other command return null at once, and the matching ones return null
-            // as well.
+            // Frames for any other command return null; an echo is answered with the frames
+            // for the block named in byte 2.
             if ((canmsg.FrameData[1] & 0xFF) != NetSrv.cmd_wrioconfig) return null;
-            List<CanMsgTypeDef> retmsg = null;
-
- 
+            List<CanMsgTypeDef> retmsg = new List<CanMsgTypeDef>();
+            addWriteIOCmds(ref retmsg, canmsg.FrameData[2]);
 
             return retmsg;
         }
