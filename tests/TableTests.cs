@@ -60,11 +60,11 @@ namespace gardaTo.Tests
             Task_ReadbackIOConfig t = new Task_ReadbackIOConfig(new TaskPackage());
 
             CanMsgTypeDef ask = Assert.Single(FeedBlock(t, 0x3C, Seq(0, 65)));
-            Assert.Equal(Seq(0, 65), CanNet.msio_iSet.RawData.ToArray());
+            Assert.Equal(Seq(0, 64), CanNet.msio_iSet.RawData.ToArray());
             Assert.Equal(new byte[] { NetSrv.cmd_reqioconfig, 0x61 }, ask.FrameData);
 
             Assert.Empty(FeedBlock(t, 0x61, Seq(100, 65)));
-            Assert.Equal(Seq(100, 65), CanNet.msio_iSet.RawData.ToArray());
+            Assert.Equal(Seq(100, 64), CanNet.msio_iSet.RawData.ToArray());
             Assert.Null(t.MsgReceived(F(1, 0, NetSrv.cmd_reqioconfig, 0x3C, 1, 2, 3, 4, 5)));
         }
 
@@ -103,9 +103,9 @@ namespace gardaTo.Tests
             Assert.Matches("^[A-Za-z0-9]+$", pass);
             Assert.Equal(ap.pass, ap.data_password);
             Assert.Equal(new byte[] { NetSrv.cmd_wrwifisetting, 0x12 }, r[0].FrameData);
-            Assert.Equal(ap.data_ssid.Take(30), r.Skip(1).Take(5).SelectMany(f => f.FrameData));
-            Assert.Equal(new byte[] { NetSrv.cmd_wrwifisetting, 0x13 }, r[7].FrameData);
-            Assert.Equal(ap.pass.Take(54), r.Skip(8).Take(9).SelectMany(f => f.FrameData));
+            Assert.Equal(ap.data_ssid, r.Skip(1).Take(6).SelectMany(f => f.FrameData).Take(32));
+            Assert.Equal(new byte[] { NetSrv.cmd_wrwifisetting, 0x13 }, r[8].FrameData);
+            Assert.Equal(ap.pass, r.Skip(9).Take(11).SelectMany(f => f.FrameData).Take(64));
             Assert.Equal(new byte[] { NetSrv.cmd_wrwifisetting, 0x21 }, r.Last().FrameData);
         }
 
@@ -127,6 +127,19 @@ namespace gardaTo.Tests
                 .Concat(Enumerable.Range(0, 7).SelectMany(k => new byte[] { 0x0F }.Concat(Seq(0x40 + 8 * k, 7))));
             Assert.All(bus.Written, m => Assert.Equal(NetSrv.cmd_wrhw, m.FrameData[0]));
             Assert.Equal(expected, bus.Written.SelectMany(m => m.FrameData.Skip(1)).Where(b => b != 0));
+
+            // A copy run after any marker takes seven bytes, 0x10 left open at a boundary goes out as
+            // it is, and zeros are skipped.
+            bus = new CanAdapterStandIn();
+            CanProtocol.Writing = bus;
+            hw = new byte[] { 0x01, 0x20, 0x01, 0x20, 0x01, 0x0F }.Concat(Seq(0x21, 6)).Concat(new byte[] { 0x10, 0x01, 0x0F })
+                .Concat(Seq(0x31, 7)).Concat(new byte[] { 0x01, 0xFF }).ToArray();
+            BrainServer.BServerCollection.msAppinf = new APInf();
+
+            new Task_WriteHwAndFuncID(new TaskPackage { Info = hw });
+
+            Assert.Equal(new[] { "0C-00-00-00-00-00-00", "0C-07-00-00-00-00", "0C-07-00-00", "0C-0F-21-22-23-24-25-26", "0C-10",
+                "0C-0F-31-32-33-34-35-36", "0C-37-00-00-00-00-00", "0C-FF" }, bus.Written.Select(m => BitConverter.ToString(m.FrameData)));
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace gardaTo.CanTask
                     List<Byte> c = _TaskPackage._DataSec.GetBySection((int)_TaskPackage._DataSec._currentSecIndex);
                     if (c != null)
                     {
-                        optionRespDescBusy(b + string.Format("固件分段(共8段)传输中（{0}/{1}），正在传输第{2}段", 0, _TaskPackage._DataSec.sectionTotal - 1, _TaskPackage._DataSec._currentSecIndex));
+                        optionRespDescBusy(b + string.Format("固件分段(共8段)传输中（{0}/{1}），正在传输第{2}段", _TaskPackage._DataSec._currentSecIndex, _TaskPackage._DataSec.sectionTotal - 1, _TaskPackage._DataSec._currentSecIndex));
                         var dw1 = _TaskPackage.optionDataFill((int)_TaskPackage._DataSec._currentSecIndex, 0, c.ToArray(), enableFeedback, 0x30, 1, (Byte)devCan_Txid);
                         List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                         r.Add(dw1);

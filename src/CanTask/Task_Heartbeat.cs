@@ -13,9 +13,12 @@ namespace gardaTo.CanTask
     /// </summary>
     public class Task_Heartbeat : CmdTaskBase
     {
+        private int mscanid;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_Heartbeat(int can_id) : base()
         {
+            mscanid = can_id;
             _CancelToken = new CancellationTokenSource();
             _CancelToken.Token.Register(OnCancelToken);
         }
@@ -40,7 +43,7 @@ namespace gardaTo.CanTask
                     // heartbeat.
                     try
                     {
-                        CanMsgTypeDef heart = CanMsgTypeDef.HeartBeat(0x070B, (byte)0x05);
+                        CanMsgTypeDef heart = CanMsgTypeDef.HeartBeat(mscanid, (byte)0x05);
                         this.Write(new List<CanMsgTypeDef> { heart });
                     }
                     catch

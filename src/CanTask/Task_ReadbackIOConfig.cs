@@ -55,9 +55,10 @@ namespace gardaTo.CanTask
                         mrawdata.Add(canmsg.FrameData[i]);
                     }
                     // A block is complete once it holds 64 bytes; with 5 bytes per frame that is
-                    // at 65.
+                    // at 65, and the last frame's fifth byte is not part of the block.
                     if (mrawdata.Count >= 64)
                     {
+                        mrawdata.RemoveRange(64, mrawdata.Count - 64);
                         retmsg = new List<CanMsgTypeDef>();
 
                         CanMsgTypeDef doneret;

@@ -138,17 +138,16 @@ namespace gardaTo.CanTask
             {
                  NetSrv.cmd_wrwifisetting, 0x12
             };
-            // The frame count is (count + 3) / 7 in integer division; an 11-byte SSID gives 14 / 7
-            // = 2 frames.
+            // Data bytes per frame are can_fixCount less the 2 header bytes.
+            int uncount = NetSrv.can_fixCount - x5.Count;
+            // The frame count is count / uncount rounded up; a 32-byte SSID gives 6 frames.
             int namelens = p.msdata_ssid.Count;
-            namelens += 3;
-            namelens = namelens / 7;
+            namelens += uncount - 1;
+            namelens = namelens / uncount;
 
             CanMsgTypeDef cN = CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, x5, NetSrv.extframebit);
             CanMsgTypeDef cZ = CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, new List<byte> { NetSrv.cmd_wrwifisetting, 0x20 }, NetSrv.extframebit);
 
-            // Data bytes per frame are can_fixCount less the 2 header bytes.
-            int uncount = NetSrv.can_fixCount - x5.Count;
             int orgayidx = 0;
             List<CanMsgTypeDef> retm = new List<CanMsgTypeDef> { cN };
             for (int i = 0; i < namelens; i++)
@@ -177,15 +176,14 @@ namespace gardaTo.CanTask
             {
                  NetSrv.cmd_wrwifisetting, 0x13
             };
+            int uncount = NetSrv.can_fixCount - x5.Count;
             int namelens = p.msdata_password.Count;
-            // Here the frame count is count / 7 with no rounding up, so any last part frame is not
-            // sent; 64 bytes give 9 frames.
-            namelens = namelens / 7;
+            // The frame count is rounded up as well, so the last part frame is sent; 64 bytes give
+            // 11 frames.
+            namelens = (namelens + uncount - 1) / uncount;
 
             CanMsgTypeDef cN = CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, x5, NetSrv.extframebit);
             CanMsgTypeDef cZ = CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, new List<byte> { NetSrv.cmd_wrwifisetting, 0x21 }, NetSrv.extframebit);
-
-            int uncount = NetSrv.can_fixCount - x5.Count;
 
             int orgayidx = 0;
             List<CanMsgTypeDef> retm = new List<CanMsgTypeDef> { cN };            

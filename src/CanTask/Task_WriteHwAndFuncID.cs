@@ -96,6 +96,7 @@ namespace gardaTo.CanTask
                                 case 0x0f:
                                     lastcode = 2;
                                     lastidx = 7;
+                                    uncstop = 7;
                                     break;
                                 case 0x20:
                                     lastcode = 3;
@@ -106,6 +107,8 @@ namespace gardaTo.CanTask
                             }
 
                         }
+                        // A zero or unlisted byte stays in the run and is skipped.
+                        if (lastcode == 1) break;
                         StringBuilder szd = new StringBuilder();
                         // Pads the open frame with zeros up to the next 7-byte boundary of i; at i
                         // = 10 it adds 4 zeros.
@@ -117,7 +120,7 @@ namespace gardaTo.CanTask
                         // index is stepped back.
                         if (szd.ToString() != "0C1006800000000000")
                         {
-                            if (x5[1] == 0x10 && x5[3] != 0x10)
+                            if (x5.Count > 3 && x5[1] == 0x10 && x5[3] != 0x10)
                             {
                                 cmbba.Add(CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, x5, NetSrv.extframebit));
                                 x5 = new List<byte>
