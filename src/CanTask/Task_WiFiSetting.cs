@@ -26,7 +26,7 @@ namespace gardaTo.CanTask
         {
             msonnode = rcmdpackage.OnNode;
             msnowidx = msprocstart;
-            WarningInf.N5twZothSW("00: Read Setting");
+            WarningInf.NotifyText("00: Read Setting");
         }
 
 
@@ -67,7 +67,7 @@ namespace gardaTo.CanTask
                     }
                     if (found_ff)
                     {
-                        WarningInf.N5twZothSW("11: New SSID : " + msap.ssid + " | " + msap.data_ssidSize);
+                        WarningInf.NotifyText("11: New SSID : " + msap.ssid + " | " + msap.data_ssidSize);
                         msnowidx = 2;
                         mrawdata.Clear();
                         break;
@@ -87,7 +87,7 @@ namespace gardaTo.CanTask
                     }
                     if (found_ff)
                     {
-                        WarningInf.N5twZothSW("22: New Pass : " + msap.encryption + " | " + msap.data_passSize);
+                        WarningInf.NotifyText("22: New Pass : " + msap.encryption + " | " + msap.data_passSize);
                         mrawdata.Clear();
                         msnowidx = 22;
                         break;

@@ -13,7 +13,7 @@ namespace EcuFormats
             Trace.WriteLine(code);
         }
 
-        public static void N5twZothSW(string text)
+        public static void NotifyText(string text)
         {
             Trace.WriteLine(text);
         }
