@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using elviZoPorts.CANFormat;
@@ -25,7 +24,6 @@ namespace gardaTo.CanTask
         private int cycleIndex = 0;
         private bool isFinished = false;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_AMCMixFlash_Process(TaskPackage amxpackage) : base(amxpackage)
         {
             _CancelToken = new CancellationTokenSource();
@@ -38,7 +36,6 @@ namespace gardaTo.CanTask
         /// the transfer is finished or GetBySection has nothing for b, and null ends the burst
         /// loops in MsgReceived.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private CanMsgTypeDef GetSectionMsg(int b)
         {
             if (this._TaskPackage._DataSec != null)
@@ -67,7 +64,6 @@ namespace gardaTo.CanTask
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
             byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
@@ -206,7 +202,6 @@ namespace gardaTo.CanTask
 
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RemoveDuplicates(ref List<CanMsgTypeDef> b, int c)
         {
             while (b.Count < c)
@@ -216,7 +211,6 @@ namespace gardaTo.CanTask
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             // The Task is returned unstarted and RunTask is empty, so all work happens in
@@ -224,18 +218,15 @@ namespace gardaTo.CanTask
             return new Task(new Action<object>(RunTask), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             return;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
         }

@@ -2,7 +2,6 @@ using elviZoPorts.CANFormat;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -14,14 +13,12 @@ namespace gardaTo.CanTask
     /// </summary>
     public class Task_CalibrationKey : CmdTaskBase
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_CalibrationKey(TaskPackage rcmdpackage) : base(rcmdpackage)
         {
             _CancelToken = new CancellationTokenSource();
             _CancelToken.Token.Register(OnCancelToken);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
             // The reply is addressed with the low 7 bits of PackageId, so 0x1A5 gives 0x25.
@@ -51,26 +48,22 @@ namespace gardaTo.CanTask
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             // Returned unstarted with an empty body. Replies come only from MsgReceived.
             return new Task(new Action<object>(RunTask), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
         }

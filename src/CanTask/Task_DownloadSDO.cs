@@ -2,7 +2,6 @@ using elviZoPorts.CANFormat;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -15,14 +14,12 @@ namespace gardaTo.CanTask
     /// </summary>
     public class Task_DownloadSDO : CmdTaskBase
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_DownloadSDO(int nodeid, TaskPackage rcmdpackage) : base(nodeid, rcmdpackage)
         {
             _CancelToken = new CancellationTokenSource();
             _CancelToken.Token.Register(OnCancelToken);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
             // The cast keeps only the low 8 bits of Rxcan_id.
@@ -70,25 +67,21 @@ namespace gardaTo.CanTask
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             return new Task(new Action<object>(RunTask), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             return;
         }
        
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
         }

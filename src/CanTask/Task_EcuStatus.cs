@@ -2,7 +2,6 @@ using elviZoPorts.CANFormat;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -20,7 +19,6 @@ namespace gardaTo.CanTask
         private byte[] shock_monitor_data = null;
         private bool enableShockMonitor = false;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_EcuStatus(int nodeid, TaskPackage rcmdpackage) : base(nodeid, rcmdpackage)
         {
             _CancelToken = new CancellationTokenSource();
@@ -28,13 +26,11 @@ namespace gardaTo.CanTask
 
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             return new Task(new Action<object>(RunTask), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
            
@@ -104,7 +100,6 @@ namespace gardaTo.CanTask
         /// next segment or finishes. It returns null for a null or non-8-byte frame and an empty
         /// list when the read is complete.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private List<CanMsgTypeDef> ReceiveSegment(byte[] b)
         {
             if (b == null)
@@ -149,7 +144,6 @@ namespace gardaTo.CanTask
             return msgres;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte[] ExtractPayload(byte[] b)
         {
             if (b == null)
@@ -190,7 +184,6 @@ namespace gardaTo.CanTask
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private List<byte[]> SplitStatusBuffer()
         {
             List<byte[]> vm = new List<byte[]>();
@@ -226,7 +219,6 @@ namespace gardaTo.CanTask
             return vm;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte[] GetStatusItem(int b)
         {
             if (EBCStatusBuf == null)
@@ -248,19 +240,16 @@ namespace gardaTo.CanTask
             return x;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
         }

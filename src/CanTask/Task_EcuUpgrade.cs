@@ -2,7 +2,6 @@ using elviZoPorts.CANFormat;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -14,14 +13,12 @@ namespace gardaTo.CanTask
     /// </summary>
     public class Task_EcuUpgrade : CmdTaskBase
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_EcuUpgrade(TaskPackage rcmdpackage) : base(rcmdpackage)
         {
             _CancelToken = new CancellationTokenSource();
             _CancelToken.Token.Register(OnCancelToken);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
             byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
@@ -67,7 +64,6 @@ namespace gardaTo.CanTask
         /// text. Only indices 0 to 7 are sent. A higher index, or a finished transfer, returns
         /// null.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private List<CanMsgTypeDef> SendCurrentSection(string b)
         {
             if ((_TaskPackage._DataSec._currentSecIndex) <= 7)
@@ -100,25 +96,21 @@ namespace gardaTo.CanTask
 
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             return new Task(new Action<object>(RunTask), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
         }

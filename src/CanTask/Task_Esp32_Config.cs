@@ -1,7 +1,6 @@
 using elviZoPorts.CANFormat;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -15,14 +14,12 @@ namespace gardaTo.CanTask
     {
         private int configStep = 0;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_Esp32_Config(int nodeid, TaskPackage rcmdpackage) : base(nodeid, rcmdpackage)
         {
             _CancelToken = new CancellationTokenSource();
             _CancelToken.Token.Register(OnCancelToken);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
             byte devCan_Txid = (byte)this._Node.Rxcan_id;
@@ -56,25 +53,21 @@ namespace gardaTo.CanTask
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             return new Task(new Action<object>(RunTask), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
         }

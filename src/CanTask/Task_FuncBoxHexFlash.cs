@@ -2,7 +2,6 @@ using elviZoPorts.CANFormat;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -27,7 +26,6 @@ namespace gardaTo.CanTask
         private bool wakeRunning = false;
         private bool flashFinished = false;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_FuncBoxHexFlash(TaskPackage rcmdpackage) : base(rcmdpackage)
         {
             _CancelToken = new CancellationTokenSource();
@@ -36,7 +34,6 @@ namespace gardaTo.CanTask
         /// <summary>
         /// Sends the 0x19 start frame through action, so setWriteOutAction must be called first.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SendStartCommand()
         {
             byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
@@ -47,12 +44,10 @@ namespace gardaTo.CanTask
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setWriteOutAction(Action<List<CanMsgTypeDef>> act)
         {
             this.action = act;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
             // Any exception, such as a frame shorter than the indexes read, is logged and becomes
@@ -187,7 +182,6 @@ namespace gardaTo.CanTask
         /// device's table value, then stops the timer. For 0x7A7 (1036), ticks 1..1035 send frames
         /// and tick 1036 stops.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnWakeTimer()
         {
             wakeCount++;
@@ -211,7 +205,6 @@ namespace gardaTo.CanTask
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             // Base cleanup runs here, unlike the tasks whose Dispose is empty.
@@ -219,13 +212,11 @@ namespace gardaTo.CanTask
             return;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             return new Task(new Action<object>(RunTask), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             base.TaskAbort();
@@ -235,7 +226,6 @@ namespace gardaTo.CanTask
         /// <summary>
         /// Takes bits 7..13 of b: 0x1A5 &amp; 0xFFFFF80 is 0x180, and 0x180 &gt;&gt; 7 is 3.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte GetTxId(int b)
         {
             int c = (int)(b & 0xFFFFF80);
@@ -243,7 +233,6 @@ namespace gardaTo.CanTask
             return txId;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte GetRxId(int b)
         {
             int d = (int)(b & 0x7F);
@@ -251,7 +240,6 @@ namespace gardaTo.CanTask
             return rxId;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private List<CanMsgTypeDef> BuildWakeReply()
         {
             byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
@@ -260,7 +248,6 @@ namespace gardaTo.CanTask
             return r;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
             SendStartCommand();

@@ -2,7 +2,6 @@ using elviZoPorts.CANFormat;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -25,7 +24,6 @@ namespace gardaTo.CanTask
         private int wakeCount = 0;
         private bool wakeActive = false;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_GyroHexFlash(TaskPackage rcmdpackage) : base(rcmdpackage)
         {
             _CancelToken = new CancellationTokenSource();
@@ -35,7 +33,6 @@ namespace gardaTo.CanTask
         /// Sends the 0x19 start frame through action. setWriteOutAction must have set action
         /// beforehand.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SendStartCommand()
         {
             byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
@@ -46,12 +43,10 @@ namespace gardaTo.CanTask
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setWriteOutAction(Action<List<CanMsgTypeDef>> act)
         {
             this.action = act;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
             // Exceptions are logged and turn into null, so a short or malformed frame produces no
@@ -185,7 +180,6 @@ namespace gardaTo.CanTask
         /// Runs once per wake tick. It sends a 0x7F frame to target 0 until wakeCount reaches this
         /// device's table value, then stops the timer. With 1099 for 0x79D, 1098 frames go out.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnWakeTimer()
         {
             wakeCount++;
@@ -209,7 +203,6 @@ namespace gardaTo.CanTask
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             // Calls the base cleanup, unlike the tasks with an empty Dispose.
@@ -217,13 +210,11 @@ namespace gardaTo.CanTask
             return;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             return new Task(new Action<object>(RunTask), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             base.TaskAbort();
@@ -233,7 +224,6 @@ namespace gardaTo.CanTask
         /// <summary>
         /// Takes bits 7..13 of b: 0x1A5 &amp; 0xFFFFF80 is 0x180, and 0x180 &gt;&gt; 7 is 3.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte GetTxId(int b)
         {
             int c = (int)(b & 0xFFFFF80);
@@ -241,7 +231,6 @@ namespace gardaTo.CanTask
             return txId;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte GetRxId(int b)
         {
             int d = (int)(b & 0x7F);
@@ -249,7 +238,6 @@ namespace gardaTo.CanTask
             return rxId;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private List<CanMsgTypeDef> BuildWakeReply()
         {
             byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
@@ -258,7 +246,6 @@ namespace gardaTo.CanTask
             return r;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RunTask(object b)
         {
             SendStartCommand();

@@ -1,7 +1,6 @@
 using elviZoPorts.CANFormat;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -15,7 +14,6 @@ namespace gardaTo.CanTask
     {
         private int mscanid;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Task_Heartbeat(int can_id) : base()
         {
             mscanid = can_id;
@@ -23,13 +21,11 @@ namespace gardaTo.CanTask
             _CancelToken.Token.Register(OnCancelToken);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Dispose()
         {
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override Task getTask()
         {
             // The Task is returned unstarted, so the caller must start it.
@@ -54,13 +50,11 @@ namespace gardaTo.CanTask
             }), null);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void TaskAbort()
         {
             return;
