@@ -50,7 +50,7 @@ namespace gardaTo.CanTask
                 {
                     // Only the low 7 bits of PackageId are kept, so 0x1A5 becomes 0x25.
                     byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
-                    return this._TaskPackage.optionDataFill(_TaskPackage._DataSec._currentSecIndex, 0, c.ToArray(), true, 0x30, 1, (Byte)devCan_Txid);
+                    return this._TaskPackage.optionDataFill(_TaskPackage._DataSec._currentSecIndex, 0, c.ToArray(), true, 0x30, 1, devCan_Txid);
                 }
                 else
                 {
@@ -115,7 +115,7 @@ namespace gardaTo.CanTask
                             {
                                 // Rounds up to whole 512-unit blocks. A sectionTotal of 1300 gives
                                 // 2 from the division, and the check raises it to 3.
-                                part1Total = (int)(_TaskPackage._DataSec.sectionTotal / 512);
+                                part1Total = _TaskPackage._DataSec.sectionTotal / 512;
                                 if (part1Total < (_TaskPackage._DataSec.sectionTotal / (512 * 1.0)))
                                 {
                                     part1Total++;
@@ -124,7 +124,7 @@ namespace gardaTo.CanTask
                             }
                             else if (canmsg.data[1] == 2)
                             {
-                                part2Total = (int)(_TaskPackage._DataSec.sectionTotal / 512);
+                                part2Total = _TaskPackage._DataSec.sectionTotal / 512;
                                 if (part2Total < (_TaskPackage._DataSec.sectionTotal / (512 * 1.0)))
                                 {
                                     part2Total++;

@@ -30,7 +30,7 @@ namespace gardaTo.CanTask
                 {
                     case (0x33 + 0x40):
                         {
-                            CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, (_TaskPackage._Package).ToArray(), true, 0x2F, 1, (Byte)devCan_Txid);
+                            CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, _TaskPackage._Package.ToArray(), true, 0x2F, 1, devCan_Txid);
 
                             List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                             r.Add(res);

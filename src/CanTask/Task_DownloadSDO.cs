@@ -31,7 +31,7 @@ namespace gardaTo.CanTask
                 {
                     case (0x34 + 0x40):
                         {
-                            CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, (_TaskPackage._Package).ToArray(), true, _Node.can_id, 1, (Byte)devCan_Txid);
+                            CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, _TaskPackage._Package.ToArray(), true, _Node.can_id, 1, devCan_Txid);
                             List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                             r.Add(res);
                             return r;
@@ -45,7 +45,7 @@ namespace gardaTo.CanTask
                                 if (b != null)
                                 {
                                     descTask(string.Format("当前发送:{0}/{1}", canmsg.data[1], _TaskPackage._DataSec.sectionTotal.ToString()));
-                                    var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, _Node.can_id, 1, (Byte)devCan_Txid);
+                                    var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, _Node.can_id, 1, devCan_Txid);
                                     List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                                     r.Add(dw1);
                                     return r;

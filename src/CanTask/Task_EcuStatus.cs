@@ -138,7 +138,7 @@ namespace gardaTo.CanTask
                 // The index moves first, so the request names the segment after the one stored.
                 this._TaskPackage._DataSec._currentSecIndex++;
                 msgres.Add(this._TaskPackage.optionDataFill(this._TaskPackage._DataSec._currentSecIndex,
-                    0, null, this.enableFeedback, this._Node.can_id, 1, (Byte)devCan_Txid));
+                    0, null, this.enableFeedback, this._Node.can_id, 1, devCan_Txid));
                 optionRespDescBusy(String.Format("命令（{0:X}#{1})分段数据已接收{2}/{3}", this._TaskPackage.SDOCommand, this._TaskPackage._Package, this._TaskPackage._DataSec._data.Count, this._TaskPackage._DataSec._sectionTotal));
             }
             return msgres;

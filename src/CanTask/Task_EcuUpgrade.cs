@@ -29,7 +29,7 @@ namespace gardaTo.CanTask
                 {
                     case (0x1F + 0x40):
                         {
-                            CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, (_TaskPackage._Package).ToArray(), true, 0x30, 1, (Byte)devCan_Txid);
+                            CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, _TaskPackage._Package.ToArray(), true, 0x30, 1, devCan_Txid);
 
                             List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                             r.Add(res);
@@ -78,11 +78,11 @@ namespace gardaTo.CanTask
                         return null;
                     }
 
-                    List<Byte> c = _TaskPackage._DataSec.GetBySection((int)_TaskPackage._DataSec._currentSecIndex);
+                    List<Byte> c = _TaskPackage._DataSec.GetBySection(_TaskPackage._DataSec._currentSecIndex);
                     if (c != null)
                     {
                         optionRespDescBusy(b + string.Format("固件分段(共8段)传输中（{0}/{1}），正在传输第{2}段", _TaskPackage._DataSec._currentSecIndex, _TaskPackage._DataSec.sectionTotal - 1, _TaskPackage._DataSec._currentSecIndex));
-                        var dw1 = _TaskPackage.optionDataFill((int)_TaskPackage._DataSec._currentSecIndex, 0, c.ToArray(), enableFeedback, 0x30, 1, (Byte)devCan_Txid);
+                        var dw1 = _TaskPackage.optionDataFill(_TaskPackage._DataSec._currentSecIndex, 0, c.ToArray(), enableFeedback, 0x30, 1, devCan_Txid);
                         List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                         r.Add(dw1);
                         return r;

@@ -38,7 +38,7 @@ namespace gardaTo.CanTask
         {
             byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
             List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
-            r.Add(this._TaskPackage.optionDataFill(0, 0, null, true, 0x19, 1, (Byte)devCan_Txid));
+            r.Add(this._TaskPackage.optionDataFill(0, 0, null, true, 0x19, 1, devCan_Txid));
             optionRespDescBusy(string.Format("命令（{0:X}#已发送", _TaskPackage._Package));
             action(r);
         }
@@ -66,7 +66,7 @@ namespace gardaTo.CanTask
                                 // 9 & 0xFFFFF80 is 0, so sel is always 0.
                                 byte sel = GetTxId(9);
 
-                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { sel }.ToArray(), true, 0x47, 1, (Byte)devCan_Txid);
+                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { sel }, true, 0x47, 1, devCan_Txid);
 
                                 List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                                 r.Add(res);
@@ -78,7 +78,7 @@ namespace gardaTo.CanTask
                                 byte sel = 0xBA;
 
                                 // Sent to target 0 rather than devCan_Txid.
-                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { sel }.ToArray(), true, 0x50, 1, (Byte)0);
+                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { sel }, true, 0x50, 1, 0);
 
                                 List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                                 r.Add(res);
@@ -109,7 +109,7 @@ namespace gardaTo.CanTask
                                         return null;
                                     }
                                 }
-                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { 0xDE, 0xAD, 0xBE, 0xEF, 0x20, 0x11 }.ToArray(), true, 0x2F, 1, (Byte)devCan_Txid);
+                                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, new byte[] { 0xDE, 0xAD, 0xBE, 0xEF, 0x20, 0x11 }, true, 0x2F, 1, devCan_Txid);
                                 List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                                 r.Add(res);
                                 return r;
@@ -140,14 +140,14 @@ namespace gardaTo.CanTask
                                             if ((canmsg.data[1] % 16) == 0)
                                             {
                                                 optionRespDescBusy(string.Format("传输中（{0}/{1}）请耐心等待", canmsg.data[1], _TaskPackage._DataSec.sectionTotal - 16));
-                                                var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, 0x23, 1, (Byte)devCan_Txid);
+                                                var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, 0x23, 1, devCan_Txid);
                                                 r.Add(dw1);
                                             }
                                         }
                                         else
                                         {
                                             optionRespDescBusy(string.Format("传输中（{0}/{1}）请耐心等待", canmsg.data[1], _TaskPackage._DataSec.sectionTotal));
-                                            var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, 0x23, 1, (Byte)devCan_Txid);
+                                            var dw1 = _TaskPackage.optionDataFill(canmsg.data[1], 0, b.ToArray(), true, 0x23, 1, devCan_Txid);
                                             r.Add(dw1);
                                         }
                                         return r;
@@ -195,7 +195,7 @@ namespace gardaTo.CanTask
             }
             else
             {
-                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, null, true, 0x7F, 1, (Byte)0);
+                CanMsgTypeDef res = _TaskPackage.optionDataFill(0, 0, null, true, 0x7F, 1, 0);
                 List<CanMsgTypeDef> r = new List<CanMsgTypeDef>()
                 {
                     res
@@ -244,7 +244,7 @@ namespace gardaTo.CanTask
         {
             byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
             List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
-            r.Add(this._TaskPackage.optionDataFill(0, 0, null, true, 0x7f, 1, (Byte)devCan_Txid));
+            r.Add(this._TaskPackage.optionDataFill(0, 0, null, true, 0x7f, 1, devCan_Txid));
             return r;
         }
 

@@ -39,7 +39,7 @@ namespace gardaTo.CanTask
                     // heartbeat.
                     try
                     {
-                        CanMsgTypeDef heart = CanMsgTypeDef.HeartBeat(mscanid, (byte)0x05);
+                        CanMsgTypeDef heart = CanMsgTypeDef.HeartBeat(mscanid, 0x05);
                         this.Write(new List<CanMsgTypeDef> { heart });
                     }
                     catch
