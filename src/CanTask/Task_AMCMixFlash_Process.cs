@@ -66,8 +66,6 @@ namespace gardaTo.CanTask
 
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
-            byte devCan_Txid = (byte)(this._TaskPackage.PackageId & 0x7F);
-
             // Frames from any other id get no reply from this task.
             if (canmsg.can_id == 0x713)
             {

@@ -33,8 +33,6 @@ namespace gardaTo.CanTask
 
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
-           
-            byte devCan_Txid = (byte)this._Node.Rxcan_id;
             if (canmsg.can_id == 0x713)
             {
                 // Every frame on the three handled ids is logged before dispatch, including frames

@@ -22,7 +22,6 @@ namespace gardaTo.CanTask
 
         public override List<CanMsgTypeDef> MsgReceived(CanMsgTypeDef canmsg)
         {
-            byte devCan_Txid = (byte)this._Node.Rxcan_id;
             if (canmsg.can_id == this._Node.can_id)
             {
                 byte msgtype = canmsg.data[0];

@@ -228,16 +228,12 @@ namespace gardaTo.CanTask
         /// </summary>
         private byte GetTxId(int b)
         {
-            int c = (int)(b & 0xFFFFF80);
-            byte txId = (byte)((c >> 7) & 0x7F);
-            return txId;
+            return (byte)(((b & 0xFFFFF80) >> 7) & 0x7F);
         }
 
         private byte GetRxId(int b)
         {
-            int d = (int)(b & 0x7F);
-            byte rxId = (byte)d;
-            return rxId;
+            return (byte)(b & 0x7F);
         }
 
         private List<CanMsgTypeDef> BuildWakeReply()

@@ -39,8 +39,7 @@ namespace gardaTo.CanTask
                     // heartbeat.
                     try
                     {
-                        CanMsgTypeDef heart = CanMsgTypeDef.HeartBeat(mscanid, 0x05);
-                        this.Write(new List<CanMsgTypeDef> { heart });
+                        this.Write(new List<CanMsgTypeDef> { CanMsgTypeDef.HeartBeat(mscanid, 0x05) });
                     }
                     catch
                     {

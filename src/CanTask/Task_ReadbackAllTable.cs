@@ -100,8 +100,7 @@ namespace gardaTo.CanTask
                                     // words and the last byte is dropped.
                                     for (int i = 0; i <= mrawdata.Count - 4; i += 4)
                                     {
-                                        uint ix = BitConverter.ToUInt32(mrawdata.ToArray(), i);
-                                        CanNet.msioana0.Add(ix);
+                                        CanNet.msioana0.Add(BitConverter.ToUInt32(mrawdata.ToArray(), i));
                                     }
                                     msnowproc = 3;
                                     retmsg.AddRange(processRdIOnnalog(CanNet.msioana0));
@@ -111,8 +110,7 @@ namespace gardaTo.CanTask
                                 CanNet.msioana1.Clear();
                                 for (int i = 0; i <= mrawdata.Count - 4; i += 4)
                                 {
-                                    uint ix = BitConverter.ToUInt32(mrawdata.ToArray(), i);
-                                    CanNet.msioana1.Add(ix);
+                                    CanNet.msioana1.Add(BitConverter.ToUInt32(mrawdata.ToArray(), i));
                                 }
                                 msnowproc = 3;
                                 retmsg.AddRange(processRdIOnnalog(CanNet.msioana1));
@@ -121,8 +119,7 @@ namespace gardaTo.CanTask
                                 CanNet.msioana2.Clear();
                                 for (int i = 0; i <= mrawdata.Count - 4; i += 4)
                                 {
-                                    uint ix = BitConverter.ToUInt32(mrawdata.ToArray(), i);
-                                    CanNet.msioana2.Add(ix);
+                                    CanNet.msioana2.Add(BitConverter.ToUInt32(mrawdata.ToArray(), i));
                                 }
                                 msnowproc = 3;
                                 retmsg.AddRange(processRdIOnnalog(CanNet.msioana2));
@@ -131,8 +128,7 @@ namespace gardaTo.CanTask
                                 CanNet.msioana3.Clear();
                                 for (int i = 0; i <= mrawdata.Count - 4; i += 4)
                                 {
-                                    uint ix = BitConverter.ToUInt32(mrawdata.ToArray(), i);
-                                    CanNet.msioana3.Add(ix);
+                                    CanNet.msioana3.Add(BitConverter.ToUInt32(mrawdata.ToArray(), i));
                                 }
                                 msnowproc = 3;
                                 retmsg.AddRange(processRdIOnnalog(CanNet.msioana3));

@@ -266,8 +266,7 @@ namespace gardaTo.CanTask
         {
             byte[] pData = mssoxdata.GetData("soft1048");
 
-            K4Block k4block = K4Block.ParseK4Block(pData, 1048, 0x10AB8000, 0, 0);
-            return k4block;
+            return K4Block.ParseK4Block(pData, 1048, 0x10AB8000, 0, 0);
         }
 
 

@@ -54,7 +54,6 @@ namespace gardaTo.CanTask
         private List<CanMsgTypeDef> buildHwFrames(byte[] bay) //rc code
         {
             byte[] c = mergeHwAndFunc(bay, BrainServer.BServerCollection.msAppinf.GetFunc());
-            int lastidx = 1;
             // Codes: 0 reads a marker byte, 1 a zero run, 2 copies 7 bytes after 0x0F, 3 writes 7
             // for 0x20, and 4 writes 0xFF.
             byte lastcode = 0;  //1:00, 2:0F, 3: 20, 4: FF
@@ -79,7 +78,6 @@ namespace gardaTo.CanTask
                                 break;
                             case 0x0f:
                                 uncstop = 7;
-                                lastidx = 7;
                                 break;
                             case 0x20:
                                 break;
@@ -95,7 +93,6 @@ namespace gardaTo.CanTask
                             {
                                 case 0x0f:
                                     lastcode = 2;
-                                    lastidx = 7;
                                     uncstop = 7;
                                     break;
                                 case 0x20:
