@@ -45,7 +45,7 @@ namespace gardaTo.CanTask
                     msindex = 0;
                     mrawdata.Clear();
 
-                    for (int i = 3; i < 8; i++)
+                    for (int i = 3; i < NetSrv.can_fixCount; i++)
                     {
                         mrawdata.Add(canmsg.FrameData[i]);
                     }
@@ -55,7 +55,7 @@ namespace gardaTo.CanTask
                     
                     // Every following frame adds 6 data bytes from bytes 2 to 7, so the table
                     // layout is 5 + 6 per frame.
-                    for (int i = 2; i < 8; i++)
+                    for (int i = 2; i < NetSrv.can_fixCount; i++)
                     {
                         mrawdata.Add(canmsg.FrameData[i]);
                     }

@@ -42,7 +42,7 @@ namespace gardaTo.CanTask
                     // States 3 and 4 wait for the second block, which starts like the first.
                     mrawdata.Clear();
                     // Each frame adds 5 data bytes from bytes 3 to 7, and byte 2 names the block.
-                    for (int i = 3; i < 8; i++)
+                    for (int i = 3; i < NetSrv.can_fixCount; i++)
                     {
                         mrawdata.Add(canmsg.FrameData[i]);
                     }
@@ -50,7 +50,7 @@ namespace gardaTo.CanTask
                     break;
                 case 2:
                     
-                    for (int i = 3; i < 8; i++)
+                    for (int i = 3; i < NetSrv.can_fixCount; i++)
                     {
                         mrawdata.Add(canmsg.FrameData[i]);
                     }

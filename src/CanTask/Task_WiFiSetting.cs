@@ -52,7 +52,7 @@ namespace gardaTo.CanTask
                                             
 
                     found_ff = false;
-                    for (int i = 3; i < 8; i++)
+                    for (int i = 3; i < NetSrv.can_fixCount; i++)
                     {                      
                         // 0xFF in bytes 3 to 7 ends the field; bytes up to it are collected across
                         // frames.
@@ -75,7 +75,7 @@ namespace gardaTo.CanTask
                     break;
                 case 2:
                     found_ff = false;
-                    for (int i = 3; i < 8; i++)
+                    for (int i = 3; i < NetSrv.can_fixCount; i++)
                     {
                         if (canmsg.FrameData[i] == 0xFF)
                         {
@@ -102,7 +102,7 @@ namespace gardaTo.CanTask
                         RndNewPass();
                         // Copies exactly 64 bytes, so both msap.pass and data_password must hold
                         // at least 64 bytes or BlockCopy throws.
-                        Buffer.BlockCopy(msap.pass, 0, msap.data_password, 0, 64);
+                        Buffer.BlockCopy(msap.pass, 0, msap.data_password, 0, msap.data_passSize);
                         retmsg = getSsidFrames(msap);
                         msnowidx = -1;
                     break;

@@ -145,7 +145,7 @@ namespace gardaTo.CanTask
                         x5.Add(c[i]);
                         // A frame is sent once it holds 8 bytes: the command byte plus 7 data
                         // bytes.
-                        if (x5.Count >= 8)
+                        if (x5.Count >= NetSrv.can_fixCount)
                         {
                             cmbba.Add(CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, x5, NetSrv.extframebit));
                             x5 = new List<byte>
@@ -164,7 +164,7 @@ namespace gardaTo.CanTask
                         break;
                     case 3:
                         x5.Add(7);
-                        if (x5.Count >= 8)
+                        if (x5.Count >= NetSrv.can_fixCount)
                         {
                             cmbba.Add(CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, x5, NetSrv.extframebit));
                             x5 = new List<byte>
@@ -177,7 +177,7 @@ namespace gardaTo.CanTask
                         break;
                     case 4:
                         x5.Add(0xFF);
-                        if (x5.Count >= 8)
+                        if (x5.Count >= NetSrv.can_fixCount)
                         {
                             cmbba.Add(CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, x5, NetSrv.extframebit));
                             x5 = new List<byte>
