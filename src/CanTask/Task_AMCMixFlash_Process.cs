@@ -32,11 +32,11 @@ namespace gardaTo.CanTask
         }
 
         /// <summary>
-        /// Builds the 0x30 frame for section b. It returns null when there is no section source,
-        /// the transfer is finished or GetBySection has nothing for b, and null ends the burst
+        /// Builds the 0x30 frame for section sectionIndex. It returns null when there is no section
+        /// source, the transfer is finished or GetBySection has nothing for it, and null ends the burst
         /// loops in MsgReceived.
         /// </summary>
-        private CanMsgTypeDef GetSectionMsg(int b)
+        private CanMsgTypeDef GetSectionMsg(int sectionIndex)
         {
             if (this._TaskPackage._DataSec != null)
             {
@@ -45,7 +45,7 @@ namespace gardaTo.CanTask
                     return null;
                 }
 
-                List<Byte> c = _TaskPackage._DataSec.GetBySection(b);
+                List<Byte> c = _TaskPackage._DataSec.GetBySection(sectionIndex);
                 if (c != null)
                 {
                     // Only the low 7 bits of PackageId are kept, so 0x1A5 becomes 0x25.
@@ -200,11 +200,11 @@ namespace gardaTo.CanTask
 
         }
 
-        private void RemoveDuplicates(ref List<CanMsgTypeDef> b, int c)
+        private void RemoveDuplicates(ref List<CanMsgTypeDef> msgs, int count)
         {
-            while (b.Count < c)
+            while (msgs.Count < count)
             {
-                b = b.Distinct().ToList();
+                msgs = msgs.Distinct().ToList();
             }
         }
 

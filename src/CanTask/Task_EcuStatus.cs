@@ -98,18 +98,18 @@ namespace gardaTo.CanTask
         /// next segment or finishes. It returns null for a null or non-8-byte frame and an empty
         /// list when the read is complete.
         /// </summary>
-        private List<CanMsgTypeDef> ReceiveSegment(byte[] b)
+        private List<CanMsgTypeDef> ReceiveSegment(byte[] data)
         {
-            if (b == null)
+            if (data == null)
             {
                 return null;
             }
-            if (b.Length != 8)
+            if (data.Length != 8)
             {
                 return null;
             }
             List<CanMsgTypeDef> msgres = new List<CanMsgTypeDef>();
-            Byte[] msgdata = { b[4], b[5], b[6], b[7] };
+            Byte[] msgdata = { data[4], data[5], data[6], data[7] };
             byte devCan_Txid = (byte)this._Node.Rxcan_id;
             if ((this._TaskPackage._DataSec == null) || (this._TaskPackage._DataSec._data == null))
             {
@@ -142,14 +142,14 @@ namespace gardaTo.CanTask
             return msgres;
         }
 
-        private byte[] ExtractPayload(byte[] b)
+        private byte[] ExtractPayload(byte[] data)
         {
-            if (b == null)
+            if (data == null)
             {
                 return null;
             }
 
-            if (b.Length <= 1)
+            if (data.Length <= 1)
             {
                 return null;
             }
@@ -157,11 +157,11 @@ namespace gardaTo.CanTask
             {
                 List<byte> x = new List<byte>();
                 List<byte> y = new List<byte>();
-                for (int i = 3, j = 1; i < b.Length; i++, j++)
+                for (int i = 3, j = 1; i < data.Length; i++, j++)
                 {
-                    x.Add(b[i]);
+                    x.Add(data[i]);
                     if (j <= 3)
-                    { y.Add(b[i]); }
+                    { y.Add(data[i]); }
                     if (j == 7)
                     {
                         j = 0;
@@ -217,7 +217,7 @@ namespace gardaTo.CanTask
             return vm;
         }
 
-        private byte[] GetStatusItem(int b)
+        private byte[] GetStatusItem(int index)
         {
             if (EBCStatusBuf == null)
             {
@@ -228,13 +228,13 @@ namespace gardaTo.CanTask
             {
                 return null;
             }
-            if (b > 9)
+            if (index > 9)
             {
                 return null;
             }
             byte[] k = EBCStatusBuf;
 
-            byte[] x = { 0, k[b * 4 + 3], k[(b * 4 + 0) + 3], k[(b * 4 + 1) + 3], k[(b * 4 + 2) + 3] };//按索引增大，长度对应
+            byte[] x = { 0, k[index * 4 + 3], k[(index * 4 + 0) + 3], k[(index * 4 + 1) + 3], k[(index * 4 + 2) + 3] };//按索引增大，长度对应
             return x;
         }
 

@@ -60,11 +60,11 @@ namespace gardaTo.CanTask
         }
 
         /// <summary>
-        /// Sends the section at _currentSecIndex as one 0x30 frame, with b prefixed to the status
+        /// Sends the section at _currentSecIndex as one 0x30 frame, with prefix put before the status
         /// text. Only indices 0 to 7 are sent. A higher index, or a finished transfer, returns
         /// null.
         /// </summary>
-        private List<CanMsgTypeDef> SendCurrentSection(string b)
+        private List<CanMsgTypeDef> SendCurrentSection(string prefix)
         {
             if ((_TaskPackage._DataSec._currentSecIndex) <= 7)
             {
@@ -74,14 +74,14 @@ namespace gardaTo.CanTask
                     if (_TaskPackage._DataSec.isFinish)
                     {
                         // When finished only the completion text is shown and no frame goes out.
-                        optionRespDescBusy(b + string.Format("命令（{0:X}#{1})已处理完成", _TaskPackage.SDOCommand, _TaskPackage._Package));
+                        optionRespDescBusy(prefix + string.Format("命令（{0:X}#{1})已处理完成", _TaskPackage.SDOCommand, _TaskPackage._Package));
                         return null;
                     }
 
                     List<Byte> c = _TaskPackage._DataSec.GetBySection(_TaskPackage._DataSec._currentSecIndex);
                     if (c != null)
                     {
-                        optionRespDescBusy(b + string.Format("固件分段(共8段)传输中（{0}/{1}），正在传输第{2}段", _TaskPackage._DataSec._currentSecIndex, _TaskPackage._DataSec.sectionTotal - 1, _TaskPackage._DataSec._currentSecIndex));
+                        optionRespDescBusy(prefix + string.Format("固件分段(共8段)传输中（{0}/{1}），正在传输第{2}段", _TaskPackage._DataSec._currentSecIndex, _TaskPackage._DataSec.sectionTotal - 1, _TaskPackage._DataSec._currentSecIndex));
                         var dw1 = _TaskPackage.optionDataFill(_TaskPackage._DataSec._currentSecIndex, 0, c.ToArray(), enableFeedback, 0x30, 1, devCan_Txid);
                         List<CanMsgTypeDef> r = new List<CanMsgTypeDef>();
                         r.Add(dw1);

@@ -224,16 +224,16 @@ namespace gardaTo.CanTask
         }
 
         /// <summary>
-        /// Takes bits 7..13 of b: 0x1A5 &amp; 0xFFFFF80 is 0x180, and 0x180 &gt;&gt; 7 is 3.
+        /// Takes bits 7..13 of id: 0x1A5 &amp; 0xFFFFF80 is 0x180, and 0x180 &gt;&gt; 7 is 3.
         /// </summary>
-        private byte GetTxId(int b)
+        private byte GetTxId(int id)
         {
-            return (byte)(((b & 0xFFFFF80) >> 7) & 0x7F);
+            return (byte)(((id & 0xFFFFF80) >> 7) & 0x7F);
         }
 
-        private byte GetRxId(int b)
+        private byte GetRxId(int id)
         {
-            return (byte)(b & 0x7F);
+            return (byte)(id & 0x7F);
         }
 
         private List<CanMsgTypeDef> BuildWakeReply()

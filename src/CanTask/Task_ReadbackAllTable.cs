@@ -145,14 +145,14 @@ namespace gardaTo.CanTask
 
         //----------
 
-        private CanMsgTypeDef getReadTableCmd(int b)
+        private CanMsgTypeDef getReadTableCmd(int offset)
         {
             
-            // The table id requested is the current table plus the offset b, truncated to a byte.
+            // The table id requested is the current table plus offset, truncated to a byte.
             List<byte> szd = new List<byte>
             {
                 NetSrv.cmd_rdtable,
-                (byte)(mstable+b)
+                (byte)(mstable+offset)
             };
             return CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, szd, NetSrv.extframebit);
         }

@@ -118,13 +118,13 @@ namespace gardaTo.CanTask
 
         //----------
 
-        private CanMsgTypeDef getReqIOConfigCmd(int b)
+        private CanMsgTypeDef getReqIOConfigCmd(int block)
         {
             
             List<byte> szd = new List<byte>
             {
                 NetSrv.cmd_reqioconfig,
-                (byte)b,
+                (byte)block,
             };
 
             return CanTaskResource.getCan_Message(NetSrv.can_rw_tx_id, szd, NetSrv.extframebit);

@@ -35,25 +35,25 @@ namespace gardaTo.CanTask
 
         //-------------
 
-        private byte[] mergeHwAndFunc(byte[] ay, byte[] aw)
+        private byte[] mergeHwAndFunc(byte[] hw, byte[] func)
         {
             // Layout is 24 hardware bytes followed by 64 function bytes, 88 in total; shorter
             // inputs throw IndexOutOfRange.
             byte[] c = new byte[24 + 64];
             for (int i = 0; i < 24; i++)
             {
-                c[i] = ay[i];
+                c[i] = hw[i];
             }
             for (int i = 0; i < 64; i++)
             {
-                c[i + 24] = aw[i];
+                c[i + 24] = func[i];
             }
             return c;
         }
 
-        private List<CanMsgTypeDef> buildHwFrames(byte[] bay) //rc code
+        private List<CanMsgTypeDef> buildHwFrames(byte[] hwdata) //rc code
         {
-            byte[] c = mergeHwAndFunc(bay, BrainServer.BServerCollection.msAppinf.GetFunc());
+            byte[] c = mergeHwAndFunc(hwdata, BrainServer.BServerCollection.msAppinf.GetFunc());
             // Codes: 0 reads a marker byte, 1 a zero run, 2 copies 7 bytes after 0x0F, 3 writes 7
             // for 0x20, and 4 writes 0xFF.
             byte lastcode = 0;  //1:00, 2:0F, 3: 20, 4: FF
