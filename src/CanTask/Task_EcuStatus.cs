@@ -193,15 +193,14 @@ namespace gardaTo.CanTask
             {
                 return null;
             }
-            byte[] b = EBCStatusBuf;
             List<byte> x = new List<byte>();
             List<byte> y = new List<byte>();
-            for (int i = 0, j = 1; i < b.Length; i++, j++)
+            for (int i = 0, j = 1; i < EBCStatusBuf.Length; i++, j++)
             {
                 if (i >= 20) break;
-                x.Add(b[i]);
+                x.Add(EBCStatusBuf[i]);
                 if (j <= 3)
-                { y.Add(b[i]); }
+                { y.Add(EBCStatusBuf[i]); }
                 if (j == 7)
                 {
                     j = 0;
@@ -232,10 +231,7 @@ namespace gardaTo.CanTask
             {
                 return null;
             }
-            byte[] k = EBCStatusBuf;
-
-            byte[] x = { 0, k[index * 4 + 3], k[(index * 4 + 0) + 3], k[(index * 4 + 1) + 3], k[(index * 4 + 2) + 3] };//按索引增大，长度对应
-            return x;
+            return new byte[] { 0, EBCStatusBuf[index * 4 + 3], EBCStatusBuf[(index * 4 + 0) + 3], EBCStatusBuf[(index * 4 + 1) + 3], EBCStatusBuf[(index * 4 + 2) + 3] };//按索引增大，长度对应
         }
 
         public override void Dispose()
